@@ -191,8 +191,9 @@ namespace NekoKeyLock
 
             if (lockNow)
                 Shown += (s, e) => SetLock(true, false);
-            // A hidden start hides the form on Load, so it lives only in the tray.
-            if (hidden) { ShowInTaskbar = false; WindowState = FormWindowState.Minimized; Load += (s, e) => Hide(); }
+            // A hidden start hides the form right after Load (the showing that follows Load would undo
+            // a Hide inside it), so it lives only in the tray.
+            if (hidden) { ShowInTaskbar = false; WindowState = FormWindowState.Minimized; Load += (s, e) => BeginInvoke(new Action(Hide)); }
         }
 
         void ShowMe()
@@ -334,11 +335,12 @@ namespace NekoKeyLock
 
         void Clean()
         {
+            // It unlocks first because SetLock ignores a call that asks for the current state.
+            // Unlocking clears cleanUntil, so it is set after, and relocking recomputes the mouse
+            // blocking and banner text with cleanUntil now set.
+            if (locked) SetLock(false, false);
             cleanUntil = DateTime.Now.AddSeconds(30);
             tick.Enabled = true;
-            // It unlocks first because SetLock ignores a call that asks for the current state.
-            // Relocking recomputes the mouse blocking and banner text with cleanUntil now set.
-            if (locked) SetLock(false, false);
             SetLock(true, false);
         }
 
