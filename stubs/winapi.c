@@ -10,6 +10,7 @@
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <time.h>
 
@@ -33,29 +34,25 @@ __attribute__((constructor)) static void Loaded(void) { lastInput = Ticks(); }
 /* Hands one event line to the kept hook: 1 blocked, 0 passed, -1 not an event. */
 int HandInEvent(const char *line)
 {
-    char what[16], word[16] = "";
-    int vk = 0, injected, n = sscanf(line, "%15s", what);
-    if (n == 1 && strcmp(what, "mouse") == 0)
-        sscanf(line, "%*s %15s", word);
-    else if (n == 1 && (strcmp(what, "down") == 0 || strcmp(what, "up") == 0)
-             && sscanf(line, "%*s %d %15s", &vk, word) >= 1)
-        ;
-    else
+    char what[16] = "", a[16] = "", b[16] = "";
+    sscanf(line, "%15s %15s %15s", what, a, b);
+    int mouse = strcmp(what, "mouse") == 0, down = strcmp(what, "down") == 0;
+    if (!mouse && !((down || strcmp(what, "up") == 0) && a[0] >= '0' && a[0] <= '9'))
         return -1;
-    injected = strcmp(word, "injected") == 0;
+    int injected = strcmp(mouse ? a : b, "injected") == 0;
     lastInput = Ticks();
 
-    if (what[0] == 'm') {
+    if (mouse) {
         struct { int32_t x, y; uint32_t data, flags, time; uintptr_t extra; } m = { 0 };
         m.flags = injected ? 1 : 0;
         m.time = lastInput;
         return hooks[1] && hooks[1](0, 0x200, (intptr_t)&m) != 0;
     }
     struct { uint32_t vk, scan, flags, time; uintptr_t extra; } k = { 0 };
-    k.vk = (uint32_t)vk;
+    k.vk = (uint32_t)atoi(a);
     k.flags = injected ? 0x10 : 0;
     k.time = lastInput;
-    return hooks[0] && hooks[0](0, what[0] == 'd' ? 0x100 : 0x101, (intptr_t)&k) != 0;
+    return hooks[0] && hooks[0](0, down ? 0x100 : 0x101, (intptr_t)&k) != 0;
 }
 
 static void *ReadInput(void *unused)
