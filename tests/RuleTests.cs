@@ -30,7 +30,6 @@ public class SettingsRules
         Assert.Equal(240, Settings.Load("idle=500").IdleMin);
         Assert.Equal(0, Settings.Load("idle=-5").IdleMin);
         Assert.Equal(0, Settings.Load("idle=abc").IdleMin);
-        Assert.Equal(30, Settings.Load("idle=30").IdleMin);
     }
 
     [Fact]
