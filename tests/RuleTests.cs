@@ -97,28 +97,27 @@ public class PawRules
         Assert.True(p.Feed(68, true, 3000));
     }
 
+    // A key pressed and released at once (a release is never a paw); the answer is the press's.
+    static bool Tap(PawDetector p, int vk, long ms)
+    {
+        bool paw = p.Feed(vk, true, ms);
+        Assert.False(p.Feed(vk, false, ms + 1));
+        return paw;
+    }
+
     [Fact]
     public void SevenDifferentKeysWithin250MsArePawsButOneKeyHammeredIsNot()
     {
         var p = new PawDetector();
         for (int i = 0; i < 30; i++)
-        {
-            Assert.False(p.Feed(65, true, i * 5));
-            Assert.False(p.Feed(65, false, i * 5 + 1));
-        }
+            Assert.False(Tap(p, 65, i * 5));
         for (int vk = 66; vk < 72; vk++)
-        {
-            Assert.False(p.Feed(vk, true, 1000 + (vk - 66) * 40));
-            p.Feed(vk, false, 1001 + (vk - 66) * 40);
-        }
+            Assert.False(Tap(p, vk, 1000 + (vk - 66) * 40));
         Assert.True(p.Feed(72, true, 1240));
 
         var slow = new PawDetector();
         for (int vk = 66; vk < 73; vk++)
-        {
-            Assert.False(slow.Feed(vk, true, (vk - 66) * 50));
-            slow.Feed(vk, false, (vk - 66) * 50 + 1);
-        }
+            Assert.False(Tap(slow, vk, (vk - 66) * 50));
     }
 
     [Fact]
