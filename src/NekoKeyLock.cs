@@ -242,9 +242,9 @@ namespace NekoKeyLock
             set.IdleMin = (int)idleNum.Value;
             set.Startup = startChk.Checked;
             set.Unlock = unlock.ToString();
-            // The timer keeps running during cleaning mode even when the idle lock is off, because
-            // the countdown needs it.
-            tick.Enabled = set.IdleMin > 0 || cleanUntil > DateTime.Now;
+            // The timer keeps running while locked even when the idle lock is off, because the
+            // cleaning countdown and the 60-minute release need it.
+            tick.Enabled = set.IdleMin > 0 || locked;
             try
             {
                 Directory.CreateDirectory(DIR);
@@ -548,6 +548,7 @@ namespace NekoKeyLock
         public int HoldMs = 2000;
 
         readonly Dictionary<int, long> down = new Dictionary<int, long>();
+        readonly Dictionary<int, long> last = new Dictionary<int, long>();   // 各キーの最後の押下
         readonly List<KeyValuePair<long, int>> recent = new List<KeyValuePair<long, int>>();
 
         // 修飾キー・変換キーは数えない（Ctrl+C などを誤検出しない）
@@ -573,11 +574,14 @@ namespace NekoKeyLock
             if (IsModifier(vk)) return false;
             if (!isDown) { down.Remove(vk); return false; }
 
-            long since;
-            // A repeated key-down without a key-up is auto-repeat. It triggers only once the key
-            // has been held HoldMs or longer, for example 'A' held 2000 ms, and never for a HoldOk
-            // key.
-            if (down.TryGetValue(vk, out since))
+            long since, prev;
+            // A repeated key-down without a key-up, less than HoldMs after the previous one, is
+            // auto-repeat. It triggers only once the key has been held HoldMs or longer, for
+            // example 'A' held 2000 ms, and never for a HoldOk key. A longer gap is a new press
+            // whose key-up was missed (e.g. across a secure desktop switch).
+            bool repeat = last.TryGetValue(vk, out prev) && ms - prev < HoldMs;
+            last[vk] = ms;
+            if (repeat && down.TryGetValue(vk, out since))
                 return !HoldOk(vk) && ms - since >= HoldMs;
             down[vk] = ms;
 

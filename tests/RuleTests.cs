@@ -128,7 +128,11 @@ public class PawRules
         Assert.False(p.Feed(65, true, 1999));
         Assert.True(p.Feed(65, true, 2000));
         Assert.False(p.Feed(8, true, 0));
-        Assert.False(p.Feed(8, true, 60000));
+        Assert.False(p.Feed(8, true, 1500));
+        Assert.False(p.Feed(8, true, 3000));
+        // B's key-up was never seen (e.g. across a secure desktop switch): its next press is a new one.
+        Assert.False(p.Feed(66, true, 0));
+        Assert.False(p.Feed(66, true, 5000));
     }
 
     [Fact]
