@@ -183,7 +183,7 @@ namespace NekoKeyLock
             // thread's message loop, so the UI thread must keep pumping messages.
             kHook = SetWindowsHookEx(WH_KEYBOARD_LL, kProc, GetModuleHandle(null), 0);
 
-            Refresh2();
+            ShowState();
 
             // タスクトレイに居る間は、メモリの使わなかった所を削る（失敗しても動作に影響なし）
             Shown += (s, e) => BeginInvoke(new Action(Trim));
@@ -251,7 +251,7 @@ namespace NekoKeyLock
                 File.WriteAllText(FILE, set.Save());
             }
             catch { }
-            Refresh2();
+            ShowState();
         }
 
         static void Startup(bool on)
@@ -278,9 +278,9 @@ namespace NekoKeyLock
             if (k == Keys.ControlKey || k == Keys.Menu || k == Keys.ShiftKey) return;
             // The text is passed back through Combo.Parse, so recorded combinations follow the
             // same rules as the saved ones.
-            string s2 = (e.Control ? "Ctrl+" : "") + (e.Alt ? "Alt+" : "") + (e.Shift ? "Shift+" : "") +
+            string typed = (e.Control ? "Ctrl+" : "") + (e.Alt ? "Alt+" : "") + (e.Shift ? "Shift+" : "") +
                 (k >= Keys.F1 && k <= Keys.F12 ? k.ToString() : k == Keys.Space ? "Space" : ((char)k).ToString());
-            var c = Combo.Parse(s2);
+            var c = Combo.Parse(typed);
             if (c == null)
             {
                 countLbl.Text = "Ctrl・Alt・Shift のうち2つと、文字か F キーを一緒に押してください";
@@ -330,7 +330,7 @@ namespace NekoKeyLock
                 "解除: " + unlock + (mouseToo ? "" : "\u3000またはここを押す"));
             else banner.Hide();
 
-            Refresh2();
+            ShowState();
         }
 
         void Clean()
@@ -370,7 +370,7 @@ namespace NekoKeyLock
                 SetLock(true, false);
         }
 
-        void Refresh2()
+        void ShowState()
         {
             stateLbl.Text = locked ? "🔒 ロック中（解除: " + unlock + "）"
                 : set.Auto ? "🐱 見張り中 — 猫が踏んだら止めます" : "🔓 ふつうに使えます";
@@ -525,9 +525,9 @@ namespace NekoKeyLock
             }
         }
 
-        public void ShowFor(string a, string b)
+        public void ShowFor(string mainText, string subText)
         {
-            main.Text = a; sub.Text = b;
+            main.Text = mainText; sub.Text = subText;
             var area = Screen.PrimaryScreen.WorkingArea;
             // It is centered horizontally and placed 24 px above the bottom of the working area.
             // On a 1920-wide area, Left = (1920 - 460) / 2 = 730.
@@ -536,7 +536,7 @@ namespace NekoKeyLock
             // windows.
             Show(); TopMost = true;
         }
-        public void Sub(string b) { sub.Text = b; }
+        public void Sub(string subText) { sub.Text = subText; }
     }
 
     /// <summary>猫の足かどうかを見分ける</summary>
