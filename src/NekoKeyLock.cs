@@ -592,8 +592,7 @@ namespace NekoKeyLock
             // Only presses within the last BurstMs are kept. Duplicates count once, so hammering
             // one key never triggers, but 7 different keys within 250 ms does.
             recent.RemoveAll(r => ms - r.Key > BurstMs);
-            int n = recent.Select(r => r.Value).Distinct().Count();
-            return n >= BurstKeys;
+            return recent.Select(r => r.Value).Distinct().Count() >= BurstKeys;
         }
 
         /// <summary>
@@ -616,8 +615,7 @@ namespace NekoKeyLock
         public static Combo Parse(string s)
         {
             var c = new Combo();
-            string t = (s ?? "").ToUpperInvariant();
-            foreach (string raw in t.Split('+'))
+            foreach (string raw in (s ?? "").ToUpperInvariant().Split('+'))
             {
                 string p = raw.Trim();
                 if (p == "CTRL") c.Ctrl = true;

@@ -16,8 +16,7 @@ namespace NekoKeyLock {
 
         public static Settings Load(string text) {
             var s = new Settings();
-            foreach (var raw in (text ?? "").Split('\n')) {
-                var line = raw;
+            foreach (var line in (text ?? "").Split('\n')) {
                 var eq = line.IndexOf('=');
                 if (eq < 0) continue;
                 var key = line.Substring(0, eq).Trim();
